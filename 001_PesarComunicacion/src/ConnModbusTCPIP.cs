@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net.Sockets;
 using System.Timers;
-using System.Windows.Forms;
 
 namespace Pesar.Comunicacion
 {

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace Pesar.Comunicacion
 {

@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace Pesar.Comunicacion
 {

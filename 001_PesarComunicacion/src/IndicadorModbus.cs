@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Net.Sockets;
 using System.Timers;
-using System.Windows.Forms;
 
 namespace Pesar.Comunicacion
 {

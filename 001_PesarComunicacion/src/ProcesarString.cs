@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
-using System.Windows.Forms;
 
 namespace Pesar.Comunicacion
 {
