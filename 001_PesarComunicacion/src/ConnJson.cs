@@ -97,7 +97,7 @@ namespace Pesar.Comunicacion
             // own properties, with Tipo written as its enum number.
             var json2 = JsonConvert.SerializeObject(equiposPrueba);
 
-            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion\\"; ;
+            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion" + Path.DirectorySeparatorChar; ;
             if (!Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
@@ -207,7 +207,7 @@ namespace Pesar.Comunicacion
         public IConnjson getConn(byte idBalanza, Tipo_Conn tipo)
         {
           
-            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion\\";
+            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion" + Path.DirectorySeparatorChar;
             if (!Directory.Exists(dir))
             {
                 return null;
@@ -344,7 +344,7 @@ namespace Pesar.Comunicacion
 
             // Unlike getConn, this creates the folder when missing, so the first run returns an
             // empty list instead of null.
-            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion\\"; ;
+            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion" + Path.DirectorySeparatorChar; ;
             if (!Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
@@ -456,7 +456,7 @@ namespace Pesar.Comunicacion
         public List<IConnjson> ObtenerConexionesCompleta()
         {
 
-            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion\\"; ;
+            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion" + Path.DirectorySeparatorChar; ;
             if (!Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
