@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Pesar.Comunicacion;
 using Xunit;
@@ -54,6 +57,48 @@ namespace Pesar.Tests
             {
                 return new List<Weights>(lecturas);
             }
+        }
+
+        /// <summary>
+        /// Un puerto de 127.0.0.1 libre en este momento, para el indicador simulado.
+        /// </summary>
+        public static int PuertoLibre()
+        {
+            var escucha = new TcpListener(IPAddress.Loopback, 0);
+            escucha.Start();
+            int puerto = ((IPEndPoint)escucha.LocalEndpoint).Port;
+            escucha.Stop();
+            return puerto;
+        }
+    }
+
+    /// <summary>
+    /// Par de puertos serie virtuales hecho por socat: la biblioteca abre A y el indicador simulado B.
+    /// </summary>
+    public sealed class ParSerie : System.IDisposable
+    {
+        private readonly string carpeta = Directory.CreateTempSubdirectory("pesar").FullName;
+        private readonly Process socat;
+        public readonly string A;
+        public readonly string B;
+
+        public ParSerie()
+        {
+            A = Path.Combine(carpeta, "A");
+            B = Path.Combine(carpeta, "B");
+            socat = Process.Start("socat", $"pty,raw,echo=0,link={A} pty,raw,echo=0,link={B}");
+            var reloj = Stopwatch.StartNew();
+            while (!(File.Exists(A) && File.Exists(B)) && reloj.ElapsedMilliseconds < 5000)
+            {
+                Thread.Sleep(20);
+            }
+        }
+
+        public void Dispose()
+        {
+            socat.Kill();
+            socat.WaitForExit();
+            Directory.Delete(carpeta, true);
         }
     }
 }
