@@ -99,12 +99,13 @@ namespace Pesar.Comunicacion
         }
         private bool terminarCaptura()
         {
-            // Hands shutdown to the timer callback: it clears the flag on its next tick, and only
-            // after that does this loop stop spinning. The timer is not restarted from then on.
+            // When connected, hands shutdown to the timer callback: it clears the flag on its next
+            // tick, and only after that does this loop stop spinning. The timer is not restarted
+            // from then on. Without a connection the timer never ran, so there is nothing to wait for.
             stopRead = true;
             do
             { }
-            while (stopRead);
+            while (stopRead && ModTcp.connected);
             //Apaga timer
             timer1.Stop();
             ModTcp.disconnect();
