@@ -72,7 +72,7 @@ namespace Pesar.Comunicacion
                 byte[] pdu = new byte[((cabecera[4] << 8) | cabecera[5]) - 1];
                 this.LeerCompleto(stream, pdu);
 
-                if ((((cabecera[0] << 8) | cabecera[1]) == id) && (pdu[0] == 3) && (pdu[1] == 2 * numInputs) && (pdu.Length == 2 + 2 * numInputs))
+                if ((((cabecera[0] << 8) | cabecera[1]) == id) && (pdu[0] == 3) && (pdu[1] == 2 * numInputs))
                 {
                     byte[] datos = new byte[2 * numInputs];
                     Array.Copy(pdu, 2, datos, 0, datos.Length);
