@@ -66,7 +66,8 @@ namespace Pesar.Ejemplo
 
         /// <summary>
         /// Corre GetWeights en un BackgroundWorker, muestra cada lectura y, con Enter o al terminar
-        /// la entrada, cancela y espera a que el worker termine.
+        /// la entrada, cancela y espera a que el worker termine. Si la conexion no abre o se corta,
+        /// el worker termina solo.
         /// </summary>
         private static int Correr(IConexion conexion)
         {
@@ -82,8 +83,11 @@ namespace Pesar.Ejemplo
             worker.RunWorkerAsync();
 
             Console.WriteLine("Leyendo; Enter para terminar.");
-            Console.ReadLine();
-            worker.CancelAsync();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                Console.ReadLine();
+                worker.CancelAsync();
+            });
             terminado.Wait();
             Console.WriteLine("Lectura terminada.");
             return 0;

@@ -16,6 +16,16 @@ namespace Pesar.Tests
     /// </summary>
     public static class Anfitrion
     {
+        /// <summary>
+        /// Los indicadores simulados, los workers y las recepciones ocupan hilos del pool mientras
+        /// corren; con mas hilos minimos las clases de prueba en paralelo no se demoran entre si.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Iniciar()
+        {
+            ThreadPool.SetMinThreads(32, 32);
+        }
+
         public static List<Weights> Correr(IConexion conexion, System.Func<List<Weights>, bool> listo, out bool cancelado, int ms = 8000)
         {
             var lecturas = new List<Weights>();
@@ -57,6 +67,29 @@ namespace Pesar.Tests
             {
                 return new List<Weights>(lecturas);
             }
+        }
+
+        /// <summary>
+        /// Corre GetWeights sin pedir la cancelacion, llamando a alLeer con cada lectura; true si el
+        /// worker termina solo, cancelado, antes de ms.
+        /// </summary>
+        public static bool TerminaSolo(IConexion conexion, int ms, System.Action alLeer = null)
+        {
+            var worker = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
+            var terminado = new ManualResetEventSlim();
+            bool cancelado = false;
+            worker.DoWork += (s, e) => conexion.GetWeights(worker, e);
+            worker.ProgressChanged += (s, e) => alLeer?.Invoke();
+            worker.RunWorkerCompleted += (s, e) =>
+            {
+                cancelado = e.Cancelled;
+                terminado.Set();
+            };
+            worker.RunWorkerAsync();
+            bool solo = terminado.Wait(ms);
+            worker.CancelAsync();
+            Assert.True(terminado.Wait(5000), "el worker no termino despues de CancelAsync");
+            return solo && cancelado;
         }
 
         /// <summary>

@@ -47,6 +47,8 @@ namespace Pesar.Tests
             Assert.Equal("String", ConnJson.Instancia.getConn(2, ConnJson.Tipo_Conn.String).Nombre);
             Assert.Null(ConnJson.Instancia.getConn(2, ConnJson.Tipo_Conn.Modbus));
             Assert.Null(ConnJson.Instancia.getConn(9, ConnJson.Tipo_Conn.String));
+            // El ejemplo trae tambien los campos extendidos; su entrada Modbus se salta.
+            Assert.Equal("String", Assert.Single(ConnJson.Instancia.ObtenerConexionesCompleta()).Nombre);
         }
 
         [Fact]

@@ -72,6 +72,8 @@ namespace Pesar.Tests
             Assert.Equal((123.45, 20.0, 103.45), Pesos(uno));
             Assert.True(uno.Movimiento);
             Assert.Equal((500.0, 0.0, 500.0), Pesos(lecturas.First(p => p.IdEquipo == 2)));
+            // El esclavo 2 no tiene estado: no hereda el movimiento del esclavo 1.
+            Assert.False(lecturas.First(p => p.IdEquipo == 2).Movimiento);
             Assert.True(cancelado);
         }
 
@@ -99,16 +101,16 @@ namespace Pesar.Tests
         }
 
         [Fact]
-        public void SinNadaEscuchandoElPuertoLaCancelacionTermina()
+        public void SinPuertoOSinNadaEscuchandoElWorkerTerminaSolo()
         {
-            var conexion = new ConnModbusTCPIP(new List<IndicadorModbus> { Dos() });
-            conexion.State.host = "127.0.0.1";
-            conexion.State.port = Anfitrion.PuertoLibre();
+            var serie = new ConnModbus(new List<IndicadorModbus> { Dos() });
+            serie.properties.com = "/dev/pesar-no-existe";
+            Assert.True(Anfitrion.TerminaSolo(serie, 3000));
 
-            var lecturas = Anfitrion.Correr(conexion, l => true, out bool cancelado);
-
-            Assert.Empty(lecturas);
-            Assert.True(cancelado);
+            var tcp = new ConnModbusTCPIP(new List<IndicadorModbus> { Dos() });
+            tcp.State.host = "127.0.0.1";
+            tcp.State.port = Anfitrion.PuertoLibre();
+            Assert.True(Anfitrion.TerminaSolo(tcp, 3000));
         }
     }
 }

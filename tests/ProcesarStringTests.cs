@@ -100,6 +100,27 @@ namespace Pesar.Tests
         }
 
         [Fact]
+        public void LongitudVariableSinCaracterDeInicioLeeCadaTramaYSinCaracterDeMovimientoNoHayMovimiento()
+        {
+            var formato = new FormatoString { LongVariable = true, Char_inic = 0, Char_fin = 0x0D };
+            var bufer = Bufer("  12.5 kg\r 7.25 kg\r", out int indice);
+
+            Assert.True(Procesar(ref bufer, ref indice, formato, out var p));
+            Assert.Equal((12.5f, false), (p.Bruto, p.Movimiento));
+            Assert.True(Procesar(ref bufer, ref indice, formato, out p));
+            Assert.Equal((7.25f, false), (p.Bruto, p.Movimiento));
+        }
+
+        [Fact]
+        public void EstadoNumericoConLogicaDeEquilibrioInvierteElMovimiento()
+        {
+            var bufer = Bufer(PorDefecto("10", "0", "10", "0000000004"), out int indice);
+
+            Assert.True(Procesar(ref bufer, ref indice, new FormatoString { LogicaEquilibrio = true }, out var p));
+            Assert.False(p.Movimiento);
+        }
+
+        [Fact]
         public void EstadoBinarioConSignoLogicaDeEquilibrioYDecimalesImplicitos()
         {
             // Byte de estado en 1: el bit 0x01 es el signo del neto; 0x08 apagado con LogicaEquilibrio es movimiento.

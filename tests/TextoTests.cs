@@ -51,5 +51,31 @@ namespace Pesar.Tests
                 VerificarLectura(lecturas, cancelado);
             }
         }
+
+        [Fact]
+        public void SiLaConexionNoAbreOSeCortaElWorkerTerminaSolo()
+        {
+            var serie = new ConnString();
+            serie.Properties.com = "/dev/pesar-no-existe";
+            Assert.True(Anfitrion.TerminaSolo(serie, 3000));
+
+            int puerto = Anfitrion.PuertoLibre();
+            var rechazada = new ConnTCPIP();
+            rechazada.State.host = "127.0.0.1";
+            rechazada.State.port = puerto;
+            Assert.True(Anfitrion.TerminaSolo(rechazada, 3000));
+
+            // El indicador se detiene y cierra la conexion al llegar la primera lectura.
+            using (var fin = new CancellationTokenSource())
+            {
+                var indicador = Task.Run(() => Indicador.TextoTcp(puerto, Indicador.Trama(10m, 0m, false), fin.Token));
+                Thread.Sleep(200);
+                var cortada = new ConnTCPIP();
+                cortada.State.host = "127.0.0.1";
+                cortada.State.port = puerto;
+                Assert.True(Anfitrion.TerminaSolo(cortada, 5000, fin.Cancel));
+                Assert.True(fin.IsCancellationRequested);
+            }
+        }
     }
 }

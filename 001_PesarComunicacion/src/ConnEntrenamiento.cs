@@ -15,7 +15,8 @@ namespace Pesar.Comunicacion
         /// instance is never started.
         /// </summary>
         private System.Timers.Timer timer1 = new System.Timers.Timer(500);
-        private bool newWeightToRead = false;
+        private volatile bool newWeightToRead = false;
+        private object bloqueo = new object(); //protege los valores entre el temporizador y GetWeights
         public PortProperties properties = new PortProperties();
         private float valorRnd = 0; //variable que tiene un valor aleatorio
         private int lecturas = 0; //variable auxiliar para le cantidad de veces que se leen los datos
@@ -127,10 +128,13 @@ namespace Pesar.Comunicacion
             // The timer is disabled while reading so a slow tick cannot overlap the next one; it
             // is re-enabled afterwards.
             timer1.Enabled = false;
-            if (leerValores())
+            lock (bloqueo)
             {
-                dispararLectura(); // si lobtuvo los datos leidos
-            }  
+                if (leerValores())
+                {
+                    dispararLectura(); // si lobtuvo los datos leidos
+                }
+            }
             timer1.Enabled = true;
         }
         /// <summary>
@@ -149,8 +153,8 @@ namespace Pesar.Comunicacion
         /// <param name="e"></param>
         public void GetWeights(BackgroundWorker worker, DoWorkEventArgs e)
         {
-            // A single Weights instance is reused for every report, so a receiver that keeps the
-            // reference sees later values overwrite it.
+            // A new Weights instance is made for every report, so a receiver keeps each reading as
+            // it was.
             Weights wei = new Weights();
             if (!iniciarCaptura()) //si no se logro Iniciar la comunicacion con el puerto serial
             {
@@ -162,18 +166,21 @@ namespace Pesar.Comunicacion
             {
                 if (newWeightToRead) //si se leyeron datos
                 {
-                    wei.Bruto = bruto; //se obtiene el valor de la variable bruto
-                    wei.Neto = neto; //se obtiene el valor de la variable neto
-                    wei.Tara = tara; //se obtiene el valor de la variable tara
-                    wei.Movimiento = movimiento; //se obtiene el valor de la variable movimiento
-                    wei.IdEquipo = IdEquipo; //se obtiene el Slave  del indicador
+                    lock (bloqueo)
+                    {
+                        wei = new Weights();
+                        wei.Bruto = bruto; //se obtiene el valor de la variable bruto
+                        wei.Neto = neto; //se obtiene el valor de la variable neto
+                        wei.Tara = tara; //se obtiene el valor de la variable tara
+                        wei.Movimiento = movimiento; //se obtiene el valor de la variable movimiento
+                        wei.IdEquipo = IdEquipo; //se obtiene el Slave  del indicador
                     
-                    //se reporta a undelefate de la aplicacion y se  envian los valores leidos.
-                    worker.ReportProgress(0, wei);
-                    // The flag is cleared after reporting, so each timer tick is reported at most
-                    // once.
-                    newWeightToRead = false; //se invalida el valor de newWeightToRead
-
+                        //se reporta a undelefate de la aplicacion y se  envian los valores leidos.
+                        worker.ReportProgress(0, wei);
+                        // The flag is cleared after reporting, so each timer tick is reported at most
+                        // once.
+                        newWeightToRead = false; //se invalida el valor de newWeightToRead
+                    }
                 }
 
 

@@ -52,8 +52,8 @@ namespace Pesar.Comunicacion
         {
             List<IConnjson> equiposPrueba = new List<IConnjson>();
             // Sample string-protocol entry; its numbers are placeholders that show the shape of
-            // each field.
-            equiposPrueba.Add(new ConnStringJson{
+            // each field. It carries the extended fields too, so both parsers read it.
+            equiposPrueba.Add(new ConnStringJsonCompleto{
                 IdConfig = 2,
                 Nombre = "String",
                 Tipo = Tipo_Conn.String,
@@ -223,9 +223,8 @@ namespace Pesar.Comunicacion
             {
                 var conexiones = getConexionesFromTexto(File.ReadAllText(item));
 
-              // Only the first entry with this id in each file is checked; if its type differs,
-              // later entries with the same id in that file are skipped.
-              var conex =   conexiones.FirstOrDefault(con => con.IdConfig == idBalanza);
+              // The first entry in each file with this id and this type is taken.
+              var conex =   conexiones.FirstOrDefault(con => con.IdConfig == idBalanza && con.Tipo == tipo);
 
                 if (conex != null && conex.Tipo == tipo)
                 {

@@ -24,6 +24,8 @@ namespace Pesar.Comunicacion
       private ProtocoloModBus Modcom = new ProtocoloModBus(); //instancia de la clase ProtocoloModBus para realizar la comunicacion.
       private System.Timers.Timer timer1 = new System.Timers.Timer(100); //Temporizador para realizar la lectura de los puertos.
       private bool newWeightToRead = false; //booleano para indicar si hay datos nuevos o no.
+      private bool detenido = false; //terminarCaptura ya detuvo el temporizador.
+      private object bloqueo = new object(); //protege los valores leidos entre el temporizador y GetWeights.
       public PortProperties properties = new PortProperties(); //Propiedades de la comunicacion de puerto
       /// <summary>
       /// Index into Indicadores for round-robin polling; each timer tick reads one indicator and
@@ -66,8 +68,8 @@ namespace Pesar.Comunicacion
         /// <returns></returns>
         private  bool iniciarCaptura()
         {
-            // On a failed open, GetWeights still enters its loop with no timer running, so nothing
-            // is reported until cancellation.
+            // On a failed open, GetWeights marks the work cancelled and returns without starting
+            // the timer.
             if (Modcom.open(properties.com, properties.baudrate, properties.parity, properties.dataBits, properties.stopBits))//Si logró iniciar el puerto Serial
             {
                 
@@ -87,9 +89,13 @@ namespace Pesar.Comunicacion
         private bool  terminarCaptura()
         {
 
-            // Stops only the timer; an Elapsed call already in progress can still use the port
-            // while it is being closed.
-            timer1.Stop();
+            // Waits for an Elapsed call in progress, so none uses the port while it is being closed,
+            // and marks the timer stopped so no later call turns it back on.
+            lock (bloqueo)
+            {
+                detenido = true;
+                timer1.Stop();
+            }
             bool x= Modcom.close();
 
             return x;
@@ -100,6 +106,7 @@ namespace Pesar.Comunicacion
         /// </summary>
         private void SetTimer()
         {
+            detenido = false; //una nueva captura vuelve a leer
             // Step 1: Create a new instance of the Timer class
             timer1 = new System.Timers.Timer(interval);
             // Step 4: Configure the Elapsed call-back
@@ -184,6 +191,7 @@ namespace Pesar.Comunicacion
                 }
             }
             
+            movimiento = false; //sin leer el estado no queda el movimiento del indicador anterior
             //verifica si se va a leer el valor del estado de la balanza
             if (Indicadores.ElementAt(numEqui).HabilitEstado)
             {
@@ -261,23 +269,32 @@ namespace Pesar.Comunicacion
             // Disabled during the serial exchange so ticks cannot overlap on the port.
             timer1.Enabled = false;
 
-
-            if (leerValores())
+            lock (bloqueo)
             {
+                if (detenido) //ya se termino la captura: no se usa el puerto ni se vuelve a activar
+                {
+                    return;
+                }
+                // Una lectura nueva reemplaza a la que no se informo, aunque falle: sus valores ya
+                // no son los de esa lectura.
+                newWeightToRead = false;
+                if (leerValores())
+                {
 
-                this.dispararLectura();  // si se obtuvo los datos leidos
-            }
-            // The index advances even after a failed read, so a faulty indicator does not block
-            // the others.
-            numEqui++;
-            if (numEqui >= Indicadores.Count)
-            {
-                numEqui = 0;
-            }
+                    this.dispararLectura();  // si se obtuvo los datos leidos
+                }
+                // The index advances even after a failed read, so a faulty indicator does not block
+                // the others.
+                numEqui++;
+                if (numEqui >= Indicadores.Count)
+                {
+                    numEqui = 0;
+                }
             
 
 
-            timer1.Enabled = true;
+                timer1.Enabled = true;
+            }
 
 
 
@@ -298,13 +315,13 @@ namespace Pesar.Comunicacion
         /// <param name="e"></param>
         public void GetWeights(BackgroundWorker worker, DoWorkEventArgs e)
         {
-            // Reused for every report, so receivers holding the reference see later readings
-            // overwrite it.
+            // A new instance is made for every report, so a receiver keeps each reading as it was.
             Weights wei = new Weights();
 
             if (!iniciarCaptura()) //si no se logro Iniciar la comunicacion con el puerto serial
             {
                 e.Cancel = true;
+                return;
             }
 
             do
@@ -312,18 +329,22 @@ namespace Pesar.Comunicacion
                 //Se espera 20 milisegundos cada lectura
                 System.Threading.Thread.Sleep(20);
 
-                if (newWeightToRead) //si se leyeron datos
+                lock (bloqueo)
                 {
-                    wei.Bruto = bruto; //se obtiene el valor de la variable bruto
-                    wei.Neto = neto;//se obtiene el valor de la variable neto
-                    wei.Tara = tara;//se obtiene el valor de la variable tara
-                    wei.Movimiento = movimiento;//se obtiene el valor de la variable movimiento
-                    wei.IdEquipo = IdEquipo;//se obtiene el Slave  del indicador
+                    if (newWeightToRead) //si se leyeron datos
+                    {
+                        wei = new Weights();
+                        wei.Bruto = bruto; //se obtiene el valor de la variable bruto
+                        wei.Neto = neto;//se obtiene el valor de la variable neto
+                        wei.Tara = tara;//se obtiene el valor de la variable tara
+                        wei.Movimiento = movimiento;//se obtiene el valor de la variable movimiento
+                        wei.IdEquipo = IdEquipo;//se obtiene el Slave  del indicador
 
-                    //se reporta a undelefate de la aplicacion y se  envian los valores leidos.
-                    worker.ReportProgress(0, wei);
-                    newWeightToRead = false;
+                        //se reporta a undelefate de la aplicacion y se  envian los valores leidos.
+                        worker.ReportProgress(0, wei);
+                        newWeightToRead = false;
 
+                    }
                 }
 
 

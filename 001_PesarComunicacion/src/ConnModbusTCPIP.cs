@@ -20,7 +20,9 @@ namespace Pesar.Comunicacion
 
         private bool newWeightToRead = false;
 
-        private bool stopRead = false;
+        private volatile bool stopRead = false;
+
+        private object bloqueo = new object();
 
         private List<IndicadorModbus> equipos_variable = new List<IndicadorModbus>();
 
@@ -99,13 +101,12 @@ namespace Pesar.Comunicacion
         }
         private bool terminarCaptura()
         {
-            // When connected, hands shutdown to the timer callback: it clears the flag on its next
-            // tick, and only after that does this loop stop spinning. The timer is not restarted
-            // from then on. Without a connection the timer never ran, so there is nothing to wait for.
+            // Hands shutdown to the timer callback: it clears the flag on its next tick, and only
+            // after that does this loop stop spinning. The timer is not restarted from then on.
             stopRead = true;
             do
             { }
-            while (stopRead && ModTcp.connected);
+            while (stopRead);
             //Apaga timer
             timer1.Stop();
             ModTcp.disconnect();
@@ -214,6 +215,7 @@ namespace Pesar.Comunicacion
                     return false;
                 }
             }
+            movimiento = false; //sin leer el estado no queda el movimiento del indicador anterior
             if (equipos_variable.ElementAt(numEqui).HabilitEstado)
             {
                 respuesta = null;
@@ -285,9 +287,15 @@ namespace Pesar.Comunicacion
                 stopRead = false;
                 return;
             }
-            if (leerValores())
+            lock (bloqueo)
             {
-                dispararLectura();
+                // Una lectura nueva reemplaza a la que no se informo, aunque falle: sus valores ya
+                // no son los de esa lectura.
+                newWeightToRead = false;
+                if (leerValores())
+                {
+                    dispararLectura();
+                }
             }
             // Moves to the next indicator even when the read failed, so one unreachable device
             // does not stall the others.
@@ -304,8 +312,8 @@ namespace Pesar.Comunicacion
         }
         /// <summary>
         /// Runs on the worker thread and polls the flag every 20 ms. Each reading is reported once,
-        /// although readings taken between two polls collapse into one. The same Weights instance
-        /// is reused for every report.
+        /// although readings taken between two polls collapse into one. Each report gets a new
+        /// Weights instance.
         /// </summary>
         public void GetWeights(BackgroundWorker worker, DoWorkEventArgs e)
         {
@@ -314,19 +322,24 @@ namespace Pesar.Comunicacion
             if (!iniciarCaptura())
             {
                 e.Cancel = true;
+                return;
             }
             do
             {
                 System.Threading.Thread.Sleep(20);
-                if (newWeightToRead)
+                lock (bloqueo)
                 {
-                    peso.Bruto = bruto;
-                    peso.Neto = neto;
-                    peso.Tara = tara;
-                    peso.Movimiento = movimiento;
-                    peso.IdEquipo = IdEquipo;
-                    worker.ReportProgress(0, peso);
-                    newWeightToRead = false;
+                    if (newWeightToRead)
+                    {
+                        peso = new Weights();
+                        peso.Bruto = bruto;
+                        peso.Neto = neto;
+                        peso.Tara = tara;
+                        peso.Movimiento = movimiento;
+                        peso.IdEquipo = IdEquipo;
+                        worker.ReportProgress(0, peso);
+                        newWeightToRead = false;
+                    }
                 }
             }
             while (!worker.CancellationPending);

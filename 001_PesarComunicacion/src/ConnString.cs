@@ -21,6 +21,7 @@ namespace Pesar.Comunicacion
         private int indice = 0;
 
         private Weights valores = new Weights();
+        private object bloqueo = new object();
         private PortProperties properties = new PortProperties();
         public FormatoString formato = new FormatoString();
 
@@ -49,6 +50,7 @@ namespace Pesar.Comunicacion
         }
         private bool iniciarCaptura()
         {
+            port.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
             port.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
             // Raises DataReceived for every byte, because frames are assembled here rather than by
             // the port.
@@ -107,10 +109,13 @@ namespace Pesar.Comunicacion
             indice += bytesToread;
             
             // The buffer and indice are compacted in place. The handler runs on a port thread
-            // while GetWeights reads valores on the worker thread.
-            if(ProcesarString.recuperarPeso(ref buffer, ref indice, formato, ref valores))
+            // while GetWeights reads valores on the worker thread, so both take the lock.
+            lock (bloqueo)
             {
-                dispararLectura();
+                if(ProcesarString.recuperarPeso(ref buffer, ref indice, formato, ref valores))
+                {
+                    dispararLectura();
+                }
             }
         }
 
@@ -130,20 +135,25 @@ namespace Pesar.Comunicacion
             if (!iniciarCaptura())
             {
                  e.Cancel = true;
+                 return;
             }
 
             do
             {
                 System.Threading.Thread.Sleep(20);
-                if (newWeightToRead)
+                lock (bloqueo)
                 {
-                    peso.Bruto = valores.Bruto;
-                    peso.Neto = valores.Neto;
-                    peso.Tara = valores.Tara;
-                    peso.Movimiento = valores.Movimiento;
-                    peso.IdEquipo = 1;
-                    worker.ReportProgress(0, peso);
-                    newWeightToRead = false;
+                    if (newWeightToRead)
+                    {
+                        peso = new Weights();
+                        peso.Bruto = valores.Bruto;
+                        peso.Neto = valores.Neto;
+                        peso.Tara = valores.Tara;
+                        peso.Movimiento = valores.Movimiento;
+                        peso.IdEquipo = 1;
+                        worker.ReportProgress(0, peso);
+                        newWeightToRead = false;
+                    }
                 }
             }
             while (!worker.CancellationPending);

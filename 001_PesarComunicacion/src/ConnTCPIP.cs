@@ -23,6 +23,10 @@ namespace Pesar.Comunicacion
 
         private Weights valores = new Weights();
 
+        private object bloqueo = new object();
+
+        private Task recepcion;
+
         public FormatoString formato = new FormatoString();
 
         public StateObject State
@@ -73,7 +77,7 @@ namespace Pesar.Comunicacion
                 NetworkStream stream = state.client.GetStream();
 
                 // Recibir datos de manera asíncrona
-                Task.Run(() =>
+                recepcion = Task.Run(() =>
                 {
                     try
                     {
@@ -99,9 +103,12 @@ namespace Pesar.Comunicacion
 
                                 indice += bytesToread;
 
-                                if (ProcesarString.recuperarPeso(ref buffer, ref indice, formato, ref valores))
+                                lock (bloqueo)
                                 {
-                                    dispararLectura();
+                                    if (ProcesarString.recuperarPeso(ref buffer, ref indice, formato, ref valores))
+                                    {
+                                        dispararLectura();
+                                    }
                                 }
                             }
                         }
@@ -145,31 +152,37 @@ namespace Pesar.Comunicacion
         }
 
         /// <summary>
-        /// Reports the shared Peso instance itself, so the receiver sees later updates to the same
-        /// object.
+        /// Reports Peso, made anew for every reading, so the receiver keeps each reading as it was.
+        /// The loop also ends when the reception ends: the indicator closed the connection or a
+        /// read failed.
         /// </summary>
         public void GetWeights(BackgroundWorker worker, DoWorkEventArgs e)
         {
             if (!StartClient())
             {
                 e.Cancel = true;
+                return;
             }
             
             do
             {
                 System.Threading.Thread.Sleep(20);
-                if (newWeightToRead)
+                lock (bloqueo)
                 {
-                    Peso.Bruto = valores.Bruto;
-                    Peso.Neto = valores.Neto;
-                    Peso.Tara = valores.Tara;
-                    Peso.Movimiento = valores.Movimiento;
-                    Peso.IdEquipo = 1;
-                    worker.ReportProgress(0, Peso);
-                    newWeightToRead = false;
+                    if (newWeightToRead)
+                    {
+                        Peso = new Weights();
+                        Peso.Bruto = valores.Bruto;
+                        Peso.Neto = valores.Neto;
+                        Peso.Tara = valores.Tara;
+                        Peso.Movimiento = valores.Movimiento;
+                        Peso.IdEquipo = 1;
+                        worker.ReportProgress(0, Peso);
+                        newWeightToRead = false;
+                    }
                 }
             }
-            while (!worker.CancellationPending);
+            while (!worker.CancellationPending && !recepcion.IsCompleted);
 
             e.Cancel = true;
             stopClient();

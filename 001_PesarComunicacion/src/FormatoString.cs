@@ -23,8 +23,8 @@ namespace Pesar.Comunicacion
         private bool logicaEquilibrio = false;
         private int palabraMov = 0x04;
         /// <summary>
-        /// A value of 0 means the byte 0 marks motion, and that byte also appears in the cleared
-        /// buffer tail.
+        /// A value of 0 means the byte 0 marks motion; a text frame holds no such byte, so then no
+        /// character signals motion.
         /// </summary>
         private byte char_mov = 0;
         private int palabraSigno = 0x01;

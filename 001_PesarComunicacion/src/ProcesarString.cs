@@ -88,7 +88,9 @@ namespace Pesar.Comunicacion
             }
             else
             {
-                inicio = Array.IndexOf(buffer, formato.Char_inic);
+                // Sin caracter de inicio, la trama empieza en el primer byte que queda: los ya leidos
+                // quedan en 0.
+                inicio = formato.Char_inic == 0 ? Array.FindIndex(buffer, b => b != 0) : Array.IndexOf(buffer, formato.Char_inic);
                 if (inicio == -1)
                 {
                     indice = 0;
@@ -116,12 +118,14 @@ namespace Pesar.Comunicacion
             }
             
             // A variable frame is only cleared up to its end, and indice is not reduced. A fixed
-            // frame is shifted out by LargoCadena.
+            // frame is shifted out by LargoCadena. Without an end character, fin is the start of the
+            // next frame, which stays.
+            int largo = formato.Char_fin == 0 ? fin : fin + 1;
             if (formato.LongVariable)
             {
                 if (analizaLongitudVariable(fin, formato, ref buffer,ref valores))
                 {
-                    Array.Clear(buffer, 0, fin + 1);
+                    Array.Clear(buffer, 0, largo);
                     return true;
                 }
             }
@@ -129,9 +133,9 @@ namespace Pesar.Comunicacion
             {
                 if (analizaLongituFija(fin, formato, ref buffer, ref valores))
                 {
-                    Array.Copy(buffer, formato.LargoCadena, buffer, 0, buffer.Length - formato.LargoCadena);
-                    Array.Clear(buffer, buffer.Length - formato.LargoCadena, formato.LargoCadena);
-                    indice -= formato.LargoCadena;
+                    Array.Copy(buffer, largo, buffer, 0, buffer.Length - largo);
+                    Array.Clear(buffer, buffer.Length - largo, largo);
+                    indice -= largo;
                     if (indice < 0)
                     {
                         indice = 0;
@@ -179,6 +183,10 @@ namespace Pesar.Comunicacion
                     return false;
                 }
                 valores.Movimiento = ((bTemp & formato.PalabraMov) != 0);
+                if (formato.LogicaEquilibrio)
+                {
+                    valores.Movimiento = !valores.Movimiento;
+                }
             }
             else
             {
@@ -281,8 +289,8 @@ namespace Pesar.Comunicacion
 
         /// <summary>
         /// Gathers every digit, '.' and '-' before the end character into a single number, taken as
-        /// both gross and net with tare 0. Motion is detected if Char_mov appears anywhere in the
-        /// buffer.
+        /// both gross and net with tare 0. Motion is detected if Char_mov appears in the frame,
+        /// before the end character.
         /// </summary>
         private static bool analizaLongitudVariable(int fin, FormatoString formato, ref byte[] buffer, ref Weights valores)
         {
@@ -290,7 +298,7 @@ namespace Pesar.Comunicacion
             string sTemp = "";
             // At most 100 characters fit, so a longer numeric run would overflow this array.
             byte[] sobrante = new byte[100];
-            if (Array.IndexOf(buffer, formato.Char_mov) != -1)
+            if (Array.IndexOf(buffer, formato.Char_mov, 0, fin) != -1)
             {
                 valores.Movimiento = true;
             }

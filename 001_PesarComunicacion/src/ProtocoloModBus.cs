@@ -18,8 +18,9 @@ namespace Pesar.Comunicacion
                              int dataBits, 
                              StopBits stopBits)
         {
-            // Each open replaces the port object, so the earlier one is dropped without being
-            // closed here.
+            // Each open replaces the port object; the earlier one is closed first, so its device
+            // is free to open again.
+            this.port.Close();
             this.port = new SerialPort(com, 
                 baudrate, 
                 parity, 
