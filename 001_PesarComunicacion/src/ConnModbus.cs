@@ -141,7 +141,7 @@ namespace Pesar.Comunicacion
                     // Two 16-bit registers are combined with the low word first; masking the low
                     // word prevents sign extension, e.g. regs [0x0001, 0x0002] give 0x00020001 =
                     // 131073.
-                    num = Convert.ToInt32(resultados[1] << 16) | (resultados[0] & 0xffff); //se convierte la variable short en una variable Int.
+                    num = (resultados[1] << 16) | (resultados[0] & 0xffff); //se convierte la variable short en una variable Int.
                     // PuntoDec is the number of decimal places: raw 12345 with PuntoDec 2 becomes
                     // 123.45.
                     bruto = num / (float)Math.Pow(10, Indicadores.ElementAt(numEqui).PuntoDec); //se convier de Int a Float y se guarda en la variable leida
@@ -162,7 +162,7 @@ namespace Pesar.Comunicacion
                 
                 if (Modcom.SendFc3(Indicadores.ElementAt(numEqui).Slave, Indicadores.ElementAt(numEqui).DirTara, 2, ref resultados))
                 {
-                    num = Convert.ToInt32(resultados[1] << 16) | (resultados[0] & 0xffff);//se convierte la variable short en una variable Int.
+                    num = (resultados[1] << 16) | (resultados[0] & 0xffff);//se convierte la variable short en una variable Int.
                     tara = num / (float)Math.Pow(10, Indicadores.ElementAt(numEqui).PuntoDec); //se convier de Int a Float y se guarda en la variable leida
                     check = (byte)(check | 0x02);//se agrega a indicar la variable check.
 
@@ -180,7 +180,7 @@ namespace Pesar.Comunicacion
                 
                 if (Modcom.SendFc3(Indicadores.ElementAt(numEqui).Slave, Indicadores.ElementAt(numEqui).DirNeto, 2, ref resultados))
                 {
-                    num= Convert.ToInt32(resultados[1] << 16) | (resultados[0] & 0xffff);
+                    num= (resultados[1] << 16) | (resultados[0] & 0xffff);
                     this.neto = num / (float)Math.Pow(10, Indicadores.ElementAt(numEqui).PuntoDec);
                     check = (byte)(check | 0x04);
 

@@ -118,8 +118,8 @@ namespace Pesar.Comunicacion
         /// </summary>
         private ushort SwapUInt16(ushort inValue)
         {
-            return (ushort)(((inValue & (ushort)0xff00) >> 8) |
-                            ((inValue & (ushort)0x00ff) << 8));
+            return (ushort)(((inValue & 0xff00) >> 8) |
+                            ((inValue & 0x00ff) << 8));
         }
         /// <summary>
         /// Builds a 32-bit value from two registers, with the word at offset 2 as the high half.

@@ -145,7 +145,7 @@ namespace Pesar.Comunicacion
                     Msg[8 + 2 * Contador] = (byte)(ArregloAEscribir[Contador]); 
                 }
                 // Runs after the payload is filled so the CRC covers it.
-                this.ContruirMensajeModBus(Esclavo, (byte)16, Direccion, Longitud, ref Msg);
+                this.ContruirMensajeModBus(Esclavo, 16, Direccion, Longitud, ref Msg);
 
                 try
                 {
@@ -187,7 +187,7 @@ namespace Pesar.Comunicacion
                 byte[] Msg = new byte[8];
                 byte[] RespMsg = new byte[5 + 2 * Longitud];
 
-                this.ContruirMensajeModBus(Esclavo, (byte)3, Direccion, Longitud, ref Msg);
+                this.ContruirMensajeModBus(Esclavo, 3, Direccion, Longitud, ref Msg);
 
                 try
                 {
@@ -264,7 +264,7 @@ namespace Pesar.Comunicacion
 
             for (int pos = dir; pos < dir + len; pos++)
             {
-                crc ^= (UInt16)buf[pos];        // XOR byte into least sig. byte of crc
+                crc ^= buf[pos];        // XOR byte into least sig. byte of crc
 
                 for (int i = 8; i != 0; i--)
                 {    // Loop over each bit
@@ -279,7 +279,7 @@ namespace Pesar.Comunicacion
             }
 
             // Note, this number has low and high bytes swapped, so use it accordingly (or swap bytes)
-            return (UInt16)((UInt16)((crc & 0xff00) >> 8) | (UInt16)((crc & 0x00ff) << 8));
+            return (UInt16)(((crc & 0xff00) >> 8) | ((crc & 0x00ff) << 8));
         }
     }
 }
