@@ -153,9 +153,6 @@ namespace Pesar.Comunicacion
         /// <param name="e"></param>
         public void GetWeights(BackgroundWorker worker, DoWorkEventArgs e)
         {
-            // A new Weights instance is made for every report, so a receiver keeps each reading as
-            // it was.
-            Weights wei = new Weights();
             if (!iniciarCaptura()) //si no se logro Iniciar la comunicacion con el puerto serial
             {
                 e.Cancel = true;
@@ -168,7 +165,9 @@ namespace Pesar.Comunicacion
                 {
                     lock (bloqueo)
                     {
-                        wei = new Weights();
+                        // A new Weights instance is made for every report, so a receiver keeps each
+                        // reading as it was.
+                        Weights wei = new Weights();
                         wei.Bruto = bruto; //se obtiene el valor de la variable bruto
                         wei.Neto = neto; //se obtiene el valor de la variable neto
                         wei.Tara = tara; //se obtiene el valor de la variable tara

@@ -97,7 +97,7 @@ namespace Pesar.Comunicacion
             // own properties, with Tipo written as its enum number.
             var json2 = JsonConvert.SerializeObject(equiposPrueba);
 
-            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion" + Path.DirectorySeparatorChar; ;
+            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion" + Path.DirectorySeparatorChar;
             if (!Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
@@ -217,8 +217,6 @@ namespace Pesar.Comunicacion
             // order is whatever the file system returns.
             var archivos = Directory.EnumerateFiles(dir).Where(arc => Path.GetExtension(arc).ToLower().Equals(".json")).ToArray();
 
-            var result = new List<IConnjson>();
-
             foreach (var item in archivos)
             {
                 var conexiones = getConexionesFromTexto(File.ReadAllText(item));
@@ -226,7 +224,7 @@ namespace Pesar.Comunicacion
               // The first entry in each file with this id and this type is taken.
               var conex =   conexiones.FirstOrDefault(con => con.IdConfig == idBalanza && con.Tipo == tipo);
 
-                if (conex != null && conex.Tipo == tipo)
+                if (conex != null)
                 {
                     // The first file that matches both id and type wins, so the same id in several
                     // files returns whichever is enumerated first.
@@ -343,7 +341,7 @@ namespace Pesar.Comunicacion
 
             // Unlike getConn, this creates the folder when missing, so the first run returns an
             // empty list instead of null.
-            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion" + Path.DirectorySeparatorChar; ;
+            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion" + Path.DirectorySeparatorChar;
             if (!Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
@@ -455,7 +453,7 @@ namespace Pesar.Comunicacion
         public List<IConnjson> ObtenerConexionesCompleta()
         {
 
-            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion" + Path.DirectorySeparatorChar; ;
+            var dir = AppDomain.CurrentDomain.BaseDirectory + "Conexion" + Path.DirectorySeparatorChar;
             if (!Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);

@@ -96,9 +96,7 @@ namespace Pesar.Comunicacion
                 detenido = true;
                 timer1.Stop();
             }
-            bool x= Modcom.close();
-
-            return x;
+            return Modcom.close();
         }
 
         /// <summary>
@@ -315,9 +313,6 @@ namespace Pesar.Comunicacion
         /// <param name="e"></param>
         public void GetWeights(BackgroundWorker worker, DoWorkEventArgs e)
         {
-            // A new instance is made for every report, so a receiver keeps each reading as it was.
-            Weights wei = new Weights();
-
             if (!iniciarCaptura()) //si no se logro Iniciar la comunicacion con el puerto serial
             {
                 e.Cancel = true;
@@ -333,7 +328,9 @@ namespace Pesar.Comunicacion
                 {
                     if (newWeightToRead) //si se leyeron datos
                     {
-                        wei = new Weights();
+                        // A new instance is made for every report, so a receiver keeps each reading
+                        // as it was.
+                        Weights wei = new Weights();
                         wei.Bruto = bruto; //se obtiene el valor de la variable bruto
                         wei.Neto = neto;//se obtiene el valor de la variable neto
                         wei.Tara = tara;//se obtiene el valor de la variable tara

@@ -317,8 +317,6 @@ namespace Pesar.Comunicacion
         /// </summary>
         public void GetWeights(BackgroundWorker worker, DoWorkEventArgs e)
         {
-            Weights peso = new Weights();
-
             if (!iniciarCaptura())
             {
                 e.Cancel = true;
@@ -331,7 +329,7 @@ namespace Pesar.Comunicacion
                 {
                     if (newWeightToRead)
                     {
-                        peso = new Weights();
+                        Weights peso = new Weights();
                         peso.Bruto = bruto;
                         peso.Neto = neto;
                         peso.Tara = tara;

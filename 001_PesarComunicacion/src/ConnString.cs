@@ -130,8 +130,6 @@ namespace Pesar.Comunicacion
         /// </summary>
         public void GetWeights(BackgroundWorker worker, DoWorkEventArgs e)
         {
-            Weights peso = new Weights();
-            
             if (!iniciarCaptura())
             {
                  e.Cancel = true;
@@ -145,7 +143,7 @@ namespace Pesar.Comunicacion
                 {
                     if (newWeightToRead)
                     {
-                        peso = new Weights();
+                        Weights peso = new Weights();
                         peso.Bruto = valores.Bruto;
                         peso.Neto = valores.Neto;
                         peso.Tara = valores.Tara;

@@ -231,7 +231,6 @@ namespace Pesar.Comunicacion
         private void CalcularCRC(byte[] DatosAVerificar, ref byte[] CRCRespuesta)
         {
             UInt16 CRC = 0xFFFF;
-            byte CRCHigh = 0xFF, CRCLow = 0xFF;
 
             for (int Contador = 0; Contador < DatosAVerificar.Length - 2; Contador++)
             {
@@ -249,8 +248,8 @@ namespace Pesar.Comunicacion
                 }
             }
             // Stored low byte first, the order Modbus RTU sends it.
-            CRCRespuesta[1] = CRCHigh = (byte)((CRC >> 8) & 0xFF);
-            CRCRespuesta[0] = CRCLow = (byte)(CRC & 0xFF);
+            CRCRespuesta[1] = (byte)((CRC >> 8) & 0xFF);
+            CRCRespuesta[0] = (byte)(CRC & 0xFF);
         }
 
 
