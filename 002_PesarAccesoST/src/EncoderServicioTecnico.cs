@@ -37,7 +37,7 @@ namespace Pesar.AccesoST
                 char valor = hash.ElementAt(i);
                 if (!char.IsLetter(valor))
                 {
-                    char c = (char)(valor % 26 + 65);
+                    char c = (char)(((int)(valor % 26) + 65));
                     hashOut += c;
                 }
                 else
