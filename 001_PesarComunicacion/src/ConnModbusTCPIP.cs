@@ -133,11 +133,11 @@ namespace Pesar.Comunicacion
             }
             else
             {
-                ushort parteHigh = BitConverter.ToUInt16(arr, 0);
-                ushort parteLow = BitConverter.ToUInt16(arr, 2);
-                parteHigh = SwapUInt16(parteHigh);
+                ushort parteLow = BitConverter.ToUInt16(arr, 0);
+                ushort parteHigh = BitConverter.ToUInt16(arr, 2);
                 parteLow = SwapUInt16(parteLow);
-                return (parteLow << 16) | parteHigh;
+                parteHigh = SwapUInt16(parteHigh);
+                return (parteHigh << 16) | parteLow;
             }
         }
         private void SetTimer()

@@ -297,7 +297,7 @@ namespace Pesar.Comunicacion
             float fTemp =0;
             string sTemp = "";
             // At most 100 characters fit, so a longer numeric run would overflow this array.
-            byte[] sobrante = new byte[100];
+            byte[] digitos = new byte[100];
             if (Array.IndexOf(buffer, formato.Char_mov, 0, fin) != -1)
             {
                 valores.Movimiento = true;
@@ -312,16 +312,16 @@ namespace Pesar.Comunicacion
                 valores.Movimiento = !valores.Movimiento;
             }
 
-            int indSobrante = 0;
+            int indDigitos = 0;
             for (int i = 0; i < fin; i++)
             {
                 if ((buffer[i] < 0x3a && buffer[i] > 0x2f)||(buffer[i] == 0x2e)||(buffer[i] == 0x2d))
                 {
-                    sobrante[indSobrante] += buffer[i];
-                    indSobrante++;
+                    digitos[indDigitos] = buffer[i];
+                    indDigitos++;
                 }
             }
-            sTemp += Encoding.UTF8.GetString(sobrante, 0, indSobrante);
+            sTemp += Encoding.UTF8.GetString(digitos, 0, indDigitos);
             if ((float.TryParse(sTemp, NumberStyles.Any, CultureInfo.InvariantCulture, out fTemp)))
             {
                 valores.Tara = 0;
