@@ -75,13 +75,13 @@ namespace Pesar.Comunicacion
          /// </summary>
         private void SetTimer()
         {
-            // Step 1: Create a new instance of the Timer class
+            // Create a new instance of the Timer class
             timer1 = new System.Timers.Timer(interval);
-            // Step 4: Configure the Elapsed call-back
+            // Configure the Elapsed call-back
             timer1.Elapsed += new ElapsedEventHandler(OnTimedEvent);
-            // Step 3: Enable automatic reset
+            // Enable automatic reset
             timer1.AutoReset = true;
-            // Step 2: Start the Timer
+            // Start the Timer
             timer1.Enabled = true;
         }
          /// <summary>
